@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+namespace HawkEyePrintSetup.Tests
+{
+    // One class, so the tests that share the per-user shortcuts and registry keys run in turn.
+    public class SetupTests : IDisposable
+    {
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\HawkEyePrint";
+        private readonly string targetDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "HawkEyePrint");
+
+        public void Dispose()
+        {
+            if (Directory.Exists(targetDir))
+            {
+                Program.RemoveInstallation(targetDir);
+            }
+        }
+
+        private int InstallEverythingButLaunch()
+        {
+            int last = -1;
+            Program.PerformInstallation(targetDir, true, true, true, false, delegate(int pct, string msg) { last = pct; });
+            return last;
+        }
+
+        private static string ShortcutTarget(string path)
+        {
+            string url = File.ReadAllLines(path).Single(l => l.StartsWith("URL="));
+            return new Uri(url.Substring(4)).LocalPath;
+        }
+
+        [Fact]
+        public void WizardShowsTheDefaultInstallFolder()
+        {
+            using (SetupWizardForm form = new SetupWizardForm())
+            {
+                TextBox dirBox = form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TextBox>().Single();
+                Assert.Equal(Program.GetDefaultInstallDir(), dirBox.Text);
+            }
+        }
+
+        [Fact]
+        public void InstallWritesAppUninstallerShortcutsAndRegistry()
+        {
+            Assert.Equal(100, InstallEverythingButLaunch());
+
+            string app = Path.Combine(targetDir, "HawkEyePrint.exe");
+            string uninstaller = Path.Combine(targetDir, "uninstall.exe");
+            Assert.True(File.Exists(app));
+            Assert.True(File.Exists(uninstaller));
+            Assert.Equal(app, ShortcutTarget(Program.DesktopShortcutPath()));
+            Assert.Equal(app, ShortcutTarget(Path.Combine(Program.StartMenuGroupPath(), "鹰眼打印.url")));
+            Assert.Equal(uninstaller, ShortcutTarget(Path.Combine(Program.StartMenuGroupPath(), "卸载鹰眼打印.url")));
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+            {
+                Assert.Equal("\"" + app + "\"", run.GetValue("HawkEyePrint"));
+            }
+            using (RegistryKey uninstall = Registry.CurrentUser.OpenSubKey(UninstallKey))
+            {
+                Assert.Equal("\"" + uninstaller + "\"", uninstall.GetValue("UninstallString"));
+                Assert.Equal(targetDir, uninstall.GetValue("InstallLocation"));
+            }
+        }
+
+        [Fact]
+        public void InstallIntoAFolderThatCannotBeCreatedThrows()
+        {
+            string blocker = Path.GetTempFileName();
+            try
+            {
+                Assert.ThrowsAny<IOException>(() => Program.PerformInstallation(Path.Combine(blocker, "HawkEyePrint"), false, false, false, false, delegate { }));
+            }
+            finally
+            {
+                File.Delete(blocker);
+            }
+        }
+
+        [Fact]
+        public void RemoveInstallationLeavesNothingBehind()
+        {
+            InstallEverythingButLaunch();
+
+            Program.RemoveInstallation(targetDir);
+
+            Assert.False(Directory.Exists(targetDir));
+            Assert.False(File.Exists(Program.DesktopShortcutPath()));
+            Assert.False(Directory.Exists(Program.StartMenuGroupPath()));
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+            {
+                Assert.Null(run.GetValue("HawkEyePrint"));
+            }
+            Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
+        }
+    }
+}
