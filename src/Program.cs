@@ -155,9 +155,10 @@ namespace HawkEyePrintSetup
             }
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
             File.Delete(DesktopShortcutPath());
-            if (Directory.Exists(StartMenuGroupPath()))
+            string group = StartMenuGroupPath();
+            if (Directory.Exists(group))
             {
-                Directory.Delete(StartMenuGroupPath(), true);
+                Directory.Delete(group, true);
             }
             try
             {
