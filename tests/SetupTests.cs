@@ -12,7 +12,7 @@ namespace HawkEyePrintSetup.Tests
     {
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\HawkEyePrint";
-        private readonly string targetDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "HawkEyePrint");
+        private readonly string targetDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
         public void Dispose()
         {
