@@ -49,6 +49,9 @@ namespace HawkEyePrintSetup
         private readonly Label statusLabel;
         private readonly Button installBtn;
         private readonly Button cancelBtn;
+        // True while the worker thread installs. The process ends when the form closes, so the
+        // form refuses to close until the install is done.
+        private bool installing;
 
         public SetupWizardForm()
         {
@@ -360,6 +363,13 @@ namespace HawkEyePrintSetup
             cancelBtn.Cursor = Cursors.Hand;
             cancelBtn.Click += delegate { this.Close(); };
             this.Controls.Add(cancelBtn);
+
+            this.FormClosing += delegate(object s, FormClosingEventArgs fe) {
+                if (installing)
+                {
+                    fe.Cancel = true;
+                }
+            };
         }
 
         private void OnInstallClick(object sender, EventArgs e)
@@ -381,6 +391,8 @@ namespace HawkEyePrintSetup
             chkStartMenu.Enabled = false;
             chkAutoStart.Enabled = false;
             chkLaunchNow.Enabled = false;
+            cancelBtn.Enabled = false;
+            installing = true;
 
             // Checkbox states are read here on the UI thread. The worker thread must not touch
             // controls directly.
@@ -410,6 +422,7 @@ namespace HawkEyePrintSetup
                     // On success the form always closes. The confirmation box appears only when
                     // the app is not launched right away.
                     this.BeginInvoke(new Action(delegate() {
+                        installing = false;
                         if (!launchNow)
                         {
                             MessageBox.Show(this, "「鹰眼打印」已安装完成！您可以随时通过桌面图标启动。", "安装成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -420,12 +433,14 @@ namespace HawkEyePrintSetup
                 catch (Exception ex)
                 {
                     // On failure the form stays open, shows the exception message and unlocks the
-                    // folder controls and install button so the user can retry.
+                    // folder controls and the install and cancel buttons so the user can retry.
                     this.BeginInvoke(new Action(delegate() {
+                        installing = false;
                         MessageBox.Show(this, "安装过程中发生错误：" + ex.Message, "安装提示", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         installBtn.Enabled = true;
                         browseBtn.Enabled = true;
                         dirBox.ReadOnly = false;
+                        cancelBtn.Enabled = true;
                     }));
                 }
             });

@@ -46,6 +46,39 @@ namespace HawkEyePrintSetup.Tests
         }
 
         [Fact]
+        public void WizardStaysOpenUntilTheInstallEnds()
+        {
+            string blocker = Path.GetTempFileName();
+            try
+            {
+                using (SetupWizardForm form = new SetupWizardForm())
+                using (Timer closeErrorBox = new Timer())
+                {
+                    form.Show();
+                    form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TextBox>().Single().Text = Path.Combine(blocker, "HawkEyePrint");
+                    Button install = form.Controls.OfType<Button>().Single(b => b.Text == "立即安装");
+                    install.PerformClick();
+
+                    form.Controls.OfType<Button>().Single(b => b.Text == "取消").PerformClick();
+                    form.Close();
+                    Assert.False(form.IsDisposed);
+
+                    // The install fails at once; the error box is closed so the form unlocks.
+                    closeErrorBox.Tick += delegate { Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close()); };
+                    closeErrorBox.Start();
+                    while (!install.Enabled)
+                    {
+                        Application.DoEvents();
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(blocker);
+            }
+        }
+
+        [Fact]
         public void InstallWritesAppUninstallerShortcutsAndRegistry()
         {
             Assert.Equal(100, InstallEverythingButLaunch());
