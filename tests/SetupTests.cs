@@ -35,13 +35,17 @@ namespace HawkEyePrintSetup.Tests
             return new Uri(url.Substring(4)).LocalPath;
         }
 
+        private static TextBox DirBox(SetupWizardForm form)
+        {
+            return form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TextBox>().Single();
+        }
+
         [Fact]
         public void WizardShowsTheDefaultInstallFolder()
         {
             using (SetupWizardForm form = new SetupWizardForm())
             {
-                TextBox dirBox = form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TextBox>().Single();
-                Assert.Equal(Program.GetDefaultInstallDir(), dirBox.Text);
+                Assert.Equal(Program.GetDefaultInstallDir(), DirBox(form).Text);
             }
         }
 
@@ -55,7 +59,7 @@ namespace HawkEyePrintSetup.Tests
                 using (Timer closeErrorBox = new Timer())
                 {
                     form.Show();
-                    form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TextBox>().Single().Text = Path.Combine(blocker, "HawkEyePrint");
+                    DirBox(form).Text = Path.Combine(blocker, "HawkEyePrint");
                     Button install = form.Controls.OfType<Button>().Single(b => b.Text == "立即安装");
                     install.PerformClick();
 
