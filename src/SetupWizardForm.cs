@@ -412,7 +412,7 @@ namespace HawkEyePrintSetup
                             this.BeginInvoke(new Action(delegate() {
                                 // ProgressBar.Value throws outside Minimum..Maximum, so
                                 // percentages are clamped to 0–100. A report of 120 shows as 100.
-                                progressBar.Value = Math.Max(0, Math.Min(100, pct));
+                                progressBar.Value = Math.Max(progressBar.Minimum, Math.Min(progressBar.Maximum, pct));
                                 statusLabel.Text = msg;
                             }));
                         }
